@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Reflection;
 using Microsoft.VisualBasic;
-using Toolkit; 
 
 
 namespace DataManagement

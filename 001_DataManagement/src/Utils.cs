@@ -12,7 +12,7 @@ using System.Windows;
 using System.Windows.Forms;
 using ApplicationServices = Autodesk.Revit.ApplicationServices;
 
-namespace DataManagement
+namespace DataManagement.FamilyUpdater
 {
     public class Utils
     {

@@ -54,7 +54,7 @@ namespace DataManagement
             }
 
             
-            FilterAppControl pusher = new FilterAppControl();
+            PusherControll pusher = new PusherControll();
 
             // The channel name subscribed here is appended to the configured base URL. The
             // "&generationid" part below expects the result to already hold a query string.

@@ -53,7 +53,7 @@ namespace DataManagement
             }
 
             
-            FilterAppControl pusher = new FilterAppControl();
+            PusherControll pusher = new PusherControll();
 
             string url = ConfigueData.FilterAppURL_VGP + pusher.VTSubscribeToNewChannel();
 

@@ -10,10 +10,10 @@ namespace DataManagement
     {
         public const string s_configXMLURL = 
             "https://configfiles.example/Sytemex/configurator/Combi/01_ExtraFiles/SytemexResidentialConfig.xml";
-        public const string ConfigXMLFileName = "SytemexCommercialConfig.xml";
+        public const string ConfigXMLFileName = "SytemexResidentialConfig.xml";
         /// <summary>
-        /// Downloads into baseDir under the commercial file name, and returns true whenever a local
-        /// copy exists, so a failed download still succeeds if an older file is on disk.
+        /// Downloads into baseDir under the file name the commands load, and returns true whenever a
+        /// local copy exists, so a failed download still succeeds if an older file is on disk.
         /// </summary>
         public static bool DownloadAndCheckConfigXML()
         {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using Autodesk.Revit.DB;
-using DataManagement.FilterAppForm;
 using DataManagement.Util;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using System.Text.Json;
@@ -76,6 +75,17 @@ namespace DataManagement
             if(!silent)
             MessageBox.Show("Pusher is now disconnected.");
 
+        }
+
+        /// <summary>
+        /// Subscribes a new channel of a unique name and returns the name, which the commands
+        /// append to the Filter App URL.
+        /// </summary>
+        public string VTSubscribeToNewChannel()
+        {
+            string channelName = "filterapp-" + Guid.NewGuid().ToString("N");
+            VTSubscribe(channelName);
+            return channelName;
         }
 
         public async void VTSubscribe(string pusher_channel_name)

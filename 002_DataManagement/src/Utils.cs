@@ -108,6 +108,7 @@ namespace DataManagement
         {
             string path = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FamilyUpdater");
             string downloadPath = Path.Combine(path, "downloadedCSV.csv");
+            Directory.CreateDirectory(path);
             using (System.Net.WebClient webClient = new System.Net.WebClient())
             {
                 webClient.DownloadFile(url, downloadPath);
@@ -423,38 +424,46 @@ namespace DataManagement
                 tran.Start();
             }
 
-            MessageManager.appendLogMessage("NA", p.Definition.Name, MessageManager.s_ignoredStr, "NA", "Try to set non-associated parameter");
-            switch (p.StorageType)
+            string associatedName;
+            if (IsAssociatedParameterValue(value, out associatedName))
             {
-                case StorageType.Double:
-                    Double.TryParse(value, out dValue);
-                    bSetStatus = p.SetValueString(value);
-                    if (!bSetStatus)
-                        bSetStatus = p.Set(dValue);
-                    break;
-                case StorageType.Integer:
-                    int.TryParse(value, out iValue);
-                    bSetStatus = p.SetValueString(value);
-                    if (!bSetStatus)
-                        bSetStatus = p.Set(iValue);
-                    break;
-                case StorageType.ElementId:
-                    if (p.Definition != null && p.Definition.ParameterGroup == BuiltInParameterGroup.PG_MATERIALS && !String.IsNullOrEmpty(value))
-                    {
-                        var mat = GetMaterial(doc, value);
-                        if (mat != null)
+                bSetStatus = SetAssociatedParameter(doc, p, associatedName);
+            }
+            else
+            {
+                MessageManager.appendLogMessage("NA", p.Definition.Name, MessageManager.s_ignoredStr, "NA", "Try to set non-associated parameter");
+                switch (p.StorageType)
+                {
+                    case StorageType.Double:
+                        Double.TryParse(value, out dValue);
+                        bSetStatus = p.SetValueString(value);
+                        if (!bSetStatus)
+                            bSetStatus = p.Set(dValue);
+                        break;
+                    case StorageType.Integer:
+                        int.TryParse(value, out iValue);
+                        bSetStatus = p.SetValueString(value);
+                        if (!bSetStatus)
+                            bSetStatus = p.Set(iValue);
+                        break;
+                    case StorageType.ElementId:
+                        if (p.Definition != null && p.Definition.ParameterGroup == BuiltInParameterGroup.PG_MATERIALS && !String.IsNullOrEmpty(value))
                         {
-                            bSetStatus = p.Set(mat.Id);
+                            var mat = GetMaterial(doc, value);
+                            if (mat != null)
+                            {
+                                bSetStatus = p.Set(mat.Id);
+                            }
+                            else
+                            {
+                                MessageManager.appendLogMessage("NA", p.Definition.Name, MessageManager.s_ignoredStr, "NA", "Failed to find Material by name " + value);
+                            }
                         }
-                        else
-                        {
-                            MessageManager.appendLogMessage("NA", p.Definition.Name, MessageManager.s_ignoredStr, "NA", "Failed to find Material by name " + value);
-                        }
-                    }
-                    break;
-                default:
-                    bSetStatus = p.Set(value);
-                    break;
+                        break;
+                    default:
+                        bSetStatus = p.Set(value);
+                        break;
+                }
             }
             if (tran != null)
             {
