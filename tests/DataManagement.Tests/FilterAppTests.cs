@@ -39,12 +39,13 @@ namespace DataManagement.Tests
             }
         }
 
-        public void Post(string channel, string data)
+        /// <summary>Posts the example Filter App message to the channel.</summary>
+        public void PostExampleMessage(string channel)
         {
             using (WebClient client = new WebClient())
             {
                 client.UploadString("http://" + Address + "/apps/1/events",
-                    RestSharp.SimpleJson.SerializeObject(new RestSharp.JsonObject { { "name", "message" }, { "channel", channel }, { "data", data } }));
+                    File.ReadAllText(HostFixture.Example("filterapp_event.json")).Replace("CHANNEL", channel));
             }
         }
 
@@ -98,8 +99,7 @@ namespace DataManagement.Tests
             string channel = RunFilterApp();
             CommandFilterApp.S_configFormRunning = true;
 
-            m_pusher.Post(channel, "{\"msg\":\"[\\\"GlassHouseJournalGUID;SkeletonFileName;TypeName;GH_Width\\\",\\\"g-7;Window;W-7;700\\\"]," +
-                "[\\\"GlassHouseJournalGUID;GH_Supplier\\\",\\\"g-7;East Glass\\\"]\"}");
+            m_pusher.PostExampleMessage(channel);
             WaitFor(() => !m_pusher.Channels().Contains(channel));
             Host.WaitIdle();
 
