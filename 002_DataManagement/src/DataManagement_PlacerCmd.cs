@@ -142,7 +142,8 @@ namespace DataManagement
             }
 
             List<FamilySymbol> symbols = family.GetFamilySymbolIds().Select(id => (FamilySymbol)doc.GetElement(id)).ToList();
-            FamilySymbol symbol = symbols.FirstOrDefault(s => s.Name == typeName) ?? (FamilySymbol)symbols[0].Duplicate(typeName);
+            FamilySymbol symbol = symbols.FirstOrDefault(s => s.Name == typeName)
+                ?? (FamilySymbol)(symbols.FirstOrDefault(s => s.Name == DataManagementUtils.FamilyType_ToBeDeleted) ?? symbols[0]).Duplicate(typeName);
             if (!symbol.IsActive)
             {
                 symbol.Activate();

@@ -87,6 +87,7 @@ namespace DataManagement.Tests
             string output = RunPlacer();
 
             Assert.Equal(120, Type("W-1").LookupParameter("GH_Width").AsDouble());
+            Assert.Equal(0, Type("W-2").LookupParameter("GH_Width").AsDouble());
             Assert.Contains("GH_Width", output);
         }
 
