@@ -39,6 +39,16 @@ namespace DataManagement
             string assemblyPath = Assembly.GetExecutingAssembly().Location;
             s_assmeblyDirectory = typeof(PlacerApp).Assembly.Location;
 
+            // On a fresh install the tab does not exist yet; the host throws when it exists
+            // already.
+            try
+            {
+                application.CreateRibbonTab("CONTOSO");
+            }
+            catch (Autodesk.Revit.Exceptions.ArgumentException)
+            {
+            }
+
             // Get all ribbon panels on the tab
             List<RibbonPanel> myPanels = application.GetRibbonPanels("CONTOSO");
             
@@ -113,11 +123,23 @@ namespace DataManagement
         /// </summary>
         public ImageSource ConvertToImageSource(Bitmap bitmap)
         {
-            return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                bitmap.GetHbitmap(), IntPtr.Zero,
-                System.Windows.Int32Rect.Empty,
-                System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            IntPtr hBitmap = bitmap.GetHbitmap();
+            try
+            {
+                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+                    hBitmap, IntPtr.Zero,
+                    System.Windows.Int32Rect.Empty,
+                    System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                // The image source keeps its own copy, so the GDI bitmap is released here.
+                DeleteObject(hBitmap);
+            }
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
     }
 }

@@ -54,8 +54,9 @@ namespace DataManagement.FamilyUpdater
                     string[] fieldData = csvReader.ReadFields();
                     //Making null value as empty
                     DataRow row = csvData.NewRow();
-                    // A row with fewer fields than columns leaves the remaining cells DBNull.
-                    for (int i = 0; i < fieldData.Length; i++)
+                    // A row with fewer fields than columns leaves the remaining cells DBNull; fields
+                    // past the last column, e.g. after a trailing separator, have no cell.
+                    for (int i = 0; i < fieldData.Length && i < csvData.Columns.Count; i++)
                     {
                         if (fieldData[i] == null)
                             fieldData[i] = string.Empty;
@@ -138,6 +139,7 @@ namespace DataManagement.FamilyUpdater
             {
                 ApplicationServices.Application app = revitDoc.Application;
                 CategorySet catSet = app.Create.NewCategorySet();
+                bool bBindFailed = false;
 
                 foreach (BuiltInCategory category in categories)
                 {
@@ -174,7 +176,7 @@ namespace DataManagement.FamilyUpdater
                                 binding = app.Create.NewTypeBinding(newCatSet);
                             }
 
-                            if (binding == null || definition == null)
+                            if (binding == null || definition == null || revitDoc.Settings.Categories.get_Item(category) == null)
                                 continue;
 
                             // With no caller transaction, each category gets its own transaction.
@@ -218,18 +220,23 @@ namespace DataManagement.FamilyUpdater
                                     if (!revitDoc.ParameterBindings.ReInsert(definition, binding, bip))
                                     {
                                         System.Windows.Forms.MessageBox.Show(string.Format("Error in Binding Shared Param: {0}", definition.Name));
+                                        bBindFailed = true;
                                     }
                                 }
                             }
                             catch (Exception ex)
                             {
                                 System.Windows.Forms.MessageBox.Show(string.Format("Error in Binding Shared Param: {0}", ex.Message));
+                                bBindFailed = true;
                             }
 
                             if (t != null)
                             {
                                 if (t.Commit() != TransactionStatus.Committed)
+                                {
                                     System.Windows.Forms.MessageBox.Show("rebinding Problem");
+                                    bBindFailed = true;
+                                }
                             }
                         }
                     }
@@ -256,9 +263,9 @@ namespace DataManagement.FamilyUpdater
                 }
 
                 // An empty set means every category was bound, already bound, or had no Category
-                // in this document.
+                // in this document; a binding that failed makes the result false.
                 if (catSet.IsEmpty)
-                    return true;
+                    return !bBindFailed;
 
                 MessageManager.appendLogMessage("NA", parameter.ParamName, "FAIL", "NA",
                     "The parameter is not found in the sharedparameters file");
@@ -408,6 +415,7 @@ namespace DataManagement.FamilyUpdater
             double d = 0;
             int i = 0;
             bool bSetValue = false;
+            bool bParsed = false;
 
             if (p.IsReadOnly)
                 return failedParams;
@@ -418,20 +426,20 @@ namespace DataManagement.FamilyUpdater
             }
 
             // Numbers are first set as display text, so unit strings are accepted. Otherwise the
-            // parsed raw value is stored. Text that does not parse becomes 0, so "abc" writes 0 if
-            // Set accepts it.
+            // parsed raw value is stored. Text that does not parse leaves the value and is
+            // reported as not set.
             switch (p.StorageType)
             {
                 case StorageType.Double:
-                    double.TryParse(value, out d);
+                    bParsed = double.TryParse(value, out d);
                     bSetValue = p.SetValueString(value);
-                    if (!bSetValue)
+                    if (!bSetValue && bParsed)
                         bSetValue = p.Set(d);
                     break;
                 case StorageType.Integer:
-                    int.TryParse(value, out i);
+                    bParsed = int.TryParse(value, out i);
                     bSetValue = p.SetValueString(value);
-                    if (!bSetValue)
+                    if (!bSetValue && bParsed)
                         bSetValue = p.Set(i);
                     break;
                 default:
@@ -441,9 +449,13 @@ namespace DataManagement.FamilyUpdater
 
             if (t != null)
             {
+                // A failed commit has usually ended the transaction, and only one still started is
+                // rolled back; either way the value is not set.
                 if (t.Commit() != TransactionStatus.Committed)
                 {
-                    t.RollBack();
+                    if (t.GetStatus() == TransactionStatus.Started)
+                        t.RollBack();
+                    bSetValue = false;
                 }
             }
 

@@ -34,7 +34,9 @@ namespace DataManagement
             }
             ExternalEventFamilyPlacer externalEvent = new ExternalEventFamilyPlacer();
             // ExternalEvent.Create needs a valid Revit API context, so the event is created here
-            // and the Pusher listener only raises it. Each run replaces the shared event.
+            // and the Pusher listener only raises it. Each run replaces the shared event and
+            // releases the one before.
+            ApplicationSharedInfo.s_exEvent?.Dispose();
             ApplicationSharedInfo.s_exEvent = Autodesk.Revit.UI.ExternalEvent.Create(externalEvent);
 
             // The log path is set once per session, with the launch minute in its name, as "log" +
@@ -78,10 +80,13 @@ namespace DataManagement
             S_configFormRunning = true;
             msgForm.TopMost = false;
             // The dialog runs on a pool thread so that Execute returns at once instead of waiting
-            // for it to close.
+            // for it to close. It shows the form made here, even if a later launch has replaced
+            // msgForm by then, and disposes it once closed.
+            ConfigurationMessageForm form = msgForm;
             System.Threading.Tasks.Task.Run(() =>
             {
-                msgForm.ShowDialog(msgForm.Owner);
+                form.ShowDialog(form.Owner);
+                form.Dispose();
             });
             MessageManager.appendLogMessage("NA", "NA", MessageManager.s_succeededStr, "NA",
                     "Filter-app page is launched");

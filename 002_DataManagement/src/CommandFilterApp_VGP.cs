@@ -36,6 +36,7 @@ namespace DataManagement
                 MessageBox.Show(e.Message);
             }
             ExternalEventFamilyPlacer externalEvent = new ExternalEventFamilyPlacer();
+            ApplicationSharedInfo.s_exEvent?.Dispose();
             ApplicationSharedInfo.s_exEvent = Autodesk.Revit.UI.ExternalEvent.Create(externalEvent);
 
             if (String.IsNullOrEmpty(MessageManager.s_logpath))
@@ -73,9 +74,11 @@ namespace DataManagement
             CommandFilterApp.msgForm = new ConfigurationMessageForm();
             CommandFilterApp.S_configFormRunning = true;
             CommandFilterApp.msgForm.TopMost = false;
+            ConfigurationMessageForm form = CommandFilterApp.msgForm;
             System.Threading.Tasks.Task.Run(() =>
             {
-                CommandFilterApp.msgForm.ShowDialog(CommandFilterApp.msgForm.Owner);
+                form.ShowDialog(form.Owner);
+                form.Dispose();
             });
             MessageManager.appendLogMessage("NA", "NA", MessageManager.s_succeededStr, "NA",
                     "Filter-app page is launched");

@@ -53,6 +53,7 @@ namespace DataManagement
                             if (aresult != Autodesk.Revit.UI.Result.Succeeded)
                             {
                                 resultMessage += "\nFamilyPlacer did not run successful.";
+                                MessageBox.Show(resultMessage);
                             }
                         }
                     }
@@ -95,6 +96,7 @@ namespace DataManagement
                             if (aresult != Autodesk.Revit.UI.Result.Succeeded)
                             {
                                 resultMessage += "\nFamilyPlacer did not run successful.";
+                                MessageBox.Show(resultMessage);
                             }
                         }
                     }

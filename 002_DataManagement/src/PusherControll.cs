@@ -93,9 +93,9 @@ namespace DataManagement
             // Each call adds ErrorHandler again. The handler only inspects the error, so the
             // duplicates change nothing.
             VTpusher.Error += ErrorHandler;
-            await VTpusher.ConnectAsync().ConfigureAwait(continueOnCapturedContext: false);
             try
             {
+                await VTpusher.ConnectAsync().ConfigureAwait(continueOnCapturedContext: false);
                 PusherClient.Channel channel = await VTpusher.SubscribeAsync(pusher_channel_name)
                     .ConfigureAwait(continueOnCapturedContext: false);
                 // Only events named "message" reach the listener.

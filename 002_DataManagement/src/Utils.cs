@@ -61,7 +61,8 @@ namespace DataManagement
                     {
                         string[] fieldData = csvReader.ReadFields();
                         DataRow row = csvData.NewRow();
-                        for (int i = 0; i < fieldData.Length; i++)
+                        // Fields past the last column, e.g. after a trailing separator, have no cell.
+                        for (int i = 0; i < fieldData.Length && i < csvData.Columns.Count; i++)
                         {
                             if (fieldData[i] == null)
                                 fieldData[i] = string.Empty;
@@ -187,6 +188,7 @@ namespace DataManagement
                 //Categories
                 Autodesk.Revit.ApplicationServices.Application app = revitDoc.Application;
                 CategorySet myCategories = app.Create.NewCategorySet();
+                bool bBindFailed = false;
                 foreach (var category in categories)
                 {
                     bool bFoundInDoc = false;
@@ -213,7 +215,7 @@ namespace DataManagement
                                 existingbinding = app.Create.NewTypeBinding(myCategories2);
                             }
                            
-                            if (existingbinding == null  || existingdef == null)
+                            if (existingbinding == null  || existingdef == null || revitDoc.Settings.Categories.get_Item(category) == null)
                             {
                                 continue;
                             }
@@ -248,16 +250,22 @@ namespace DataManagement
                                     {
 
                                         MessageBox.Show(string.Format("Error in Binding Shared Param: {0}", existingdef.Name));
+                                        bBindFailed = true;
                                     }
                                 }
                             }
                             catch(Exception ex)
                             {
                                 MessageBox.Show(string.Format("Error in Binding Shared Param: {0}", ex.Message));
+                                bBindFailed = true;
                             }
                             if (tran != null)
                             {
-                                if (tran.Commit() != TransactionStatus.Committed) MessageBox.Show("rebinding Problem");
+                                if (tran.Commit() != TransactionStatus.Committed)
+                                {
+                                    MessageBox.Show("rebinding Problem");
+                                    bBindFailed = true;
+                                }
                             }
                         }
                     }
@@ -280,7 +288,7 @@ namespace DataManagement
                     myCategories.Insert(cat);
                 }
                 if (myCategories.IsEmpty)
-                    return true;
+                    return !bBindFailed;
                 MessageManager.appendLogMessage("NA", parameter.ParamName, "FAIL", "NA", "The parameter is not found in the sharedparameters file");
                 return false;
             }
@@ -308,7 +316,10 @@ namespace DataManagement
                     return true;
                 }
             }
+            // No shared parameter file is set: the parameter is not found.
             DefinitionFile pFile = revitDoc.Application.OpenSharedParameterFile();
+            if (pFile == null)
+                return false;
             foreach (DefinitionGroup group in pFile.Groups)
             {
                 foreach (Definition currentDef in group.Definitions)
@@ -415,6 +426,7 @@ namespace DataManagement
             double dValue = 0;
             int iValue = 0;
             bool bSetStatus = false;
+            bool bParsed = false;
             if (p.IsReadOnly)
                 return sReturn;
 
@@ -434,16 +446,17 @@ namespace DataManagement
                 MessageManager.appendLogMessage("NA", p.Definition.Name, MessageManager.s_ignoredStr, "NA", "Try to set non-associated parameter");
                 switch (p.StorageType)
                 {
+                    // Text that does not parse leaves the value and is reported as not set.
                     case StorageType.Double:
-                        Double.TryParse(value, out dValue);
+                        bParsed = Double.TryParse(value, out dValue);
                         bSetStatus = p.SetValueString(value);
-                        if (!bSetStatus)
+                        if (!bSetStatus && bParsed)
                             bSetStatus = p.Set(dValue);
                         break;
                     case StorageType.Integer:
-                        int.TryParse(value, out iValue);
+                        bParsed = int.TryParse(value, out iValue);
                         bSetStatus = p.SetValueString(value);
-                        if (!bSetStatus)
+                        if (!bSetStatus && bParsed)
                             bSetStatus = p.Set(iValue);
                         break;
                     case StorageType.ElementId:
@@ -467,9 +480,13 @@ namespace DataManagement
             }
             if (tran != null)
             {
+                // A failed commit has usually ended the transaction, and only one still started is
+                // rolled back; either way the value is not set.
                 if (tran.Commit() != TransactionStatus.Committed)
                 {
-                    tran.RollBack();
+                    if (tran.GetStatus() == TransactionStatus.Started)
+                        tran.RollBack();
+                    bSetStatus = false;
                 }
             }
 

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Diagnostics;
 using System.Security;
+using System.Runtime.InteropServices;
 
 namespace DataManagement
 {
@@ -109,7 +110,9 @@ namespace DataManagement
                             try
                             {
                                 webClient.DownloadFile(downloadLink, downloadPath);
-                                if (File.Exists(downloadPath) && new FileInfo(downloadPath).Length > 0)
+                                // Only an installer whose signature Windows trusts is run, wherever
+                                // the link pointed.
+                                if (File.Exists(downloadPath) && new FileInfo(downloadPath).Length > 0 && IsTrustedInstaller(downloadPath))
                                 {
                                     System.Diagnostics.Process.Start(downloadPath);
                                     string text = "The latest version of the Brightwork plug-in is being installed (" + versionString + ") \n \n As a part of this process you will need to close Revit, for the installer to finish.\r\nIf closing revit now does not suit you, then wait with finishing the installation process until you have closed Revit.";
@@ -164,5 +167,59 @@ namespace DataManagement
                 return 0;
             }
         }   
+
+        /// <summary>
+        /// True when Windows trusts the file's Authenticode signature (WinVerifyTrust, generic
+        /// verify action, no UI); an unsigned or altered file is not trusted.
+        /// </summary>
+        private static bool IsTrustedInstaller(string filePath)
+        {
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = filePath };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            try
+            {
+                WinTrustData data = new WinTrustData { cbStruct = Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = WTD_UI_NONE, dwUnionChoice = WTD_CHOICE_FILE, pFile = pFile };
+                return WinVerifyTrust(IntPtr.Zero, s_genericVerifyV2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
+
+        private const int WTD_UI_NONE = 2;
+        private const int WTD_CHOICE_FILE = 1;
+        private static readonly Guid s_genericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FD8D4EE");
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+        }
     }
 }

@@ -56,12 +56,20 @@ namespace RevitDBApp
         private async void StartProcessing()
         {
             // Moves the blocking accept loop off Revit's thread so the application stays
-            // responsive.
-            await Task.Run(() =>
+            // responsive. A listener that cannot start, e.g. on a port already in use, is only
+            // logged, since nothing can catch what escapes an async void.
+            try
             {
-                ReceiveAndRespondRequests();
+                await Task.Run(() =>
+                {
+                    ReceiveAndRespondRequests();
 
-            });
+                });
+            }
+            catch (Exception ex)
+            {
+                System.Console.WriteLine(ex.ToString());
+            }
         }
 
         
@@ -107,13 +115,16 @@ namespace RevitDBApp
 
                         // A single Read; a message split across packets is read as only its first
                         // part.
-                        networkStream.Read(bytes_from_client, 0, (int)tcp_client.ReceiveBufferSize);
+                        int bytes_read = networkStream.Read(bytes_from_client, 0, (int)tcp_client.ReceiveBufferSize);
+
+                        // A client that closes without sending has no request.
+                        if (bytes_read == 0)
+                            continue;
 
                         string msg_from_client = Encoding.ASCII.GetString(bytes_from_client);
 
-                        // Trims the unused zero-filled tail of the buffer; a message filling the
-                        // whole buffer has no '\0' and throws, which the catch below logs.
-                        msg_from_client = msg_from_client.Substring(0, msg_from_client.IndexOf('\0'));
+                        // Trims the unused zero-filled tail of the buffer.
+                        msg_from_client = msg_from_client.Substring(0, bytes_read);
 
                         // Exact match only; "quit" with a trailing newline is queued as a normal
                         // request.
@@ -154,6 +165,11 @@ namespace RevitDBApp
                 catch (Exception ex)
                 {
                     System.Console.WriteLine(ex.ToString());
+                }
+                finally
+                {
+                    // One request per connection: it is closed once answered, empty or failed.
+                    tcp_client?.Close();
                 }
             }
 

@@ -39,6 +39,15 @@ namespace Autodesk.Revit.UI.Selection
     }
 }
 
+namespace Autodesk.Revit.Exceptions
+{
+    // What the host throws for an argument it refuses.
+    public class ArgumentException : Exception
+    {
+        public ArgumentException(string message) : base(message) { }
+    }
+}
+
 // A namespace the project only opens with `using`.
 namespace Autodesk.Revit.UI.Events
 {

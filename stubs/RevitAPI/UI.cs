@@ -36,7 +36,7 @@ public interface IExternalEventHandler
 public enum ExternalEventRequest { Accepted, Denied, Pending, TimedOut }
 
 // Raise (from any thread) queues the handler; the host runs it on its API thread.
-public class ExternalEvent
+public class ExternalEvent : IDisposable
 {
     static readonly List<ExternalEvent> Raised = new List<ExternalEvent>();
     static int running;
@@ -60,6 +60,12 @@ public class ExternalEvent
             Raised.Add(this);
             return ExternalEventRequest.Accepted;
         }
+    }
+
+    // Releases the event: a raise still waiting is dropped.
+    public void Dispose()
+    {
+        lock (Raised) Raised.Remove(this);
     }
 
     // Host plumbing: runs the handlers raised so far, in order; a handler's exception is printed.
@@ -119,19 +125,38 @@ public class UIDocument
 public class UIControlledApplication
 {
     readonly List<KeyValuePair<string, RibbonPanel>> panels = new List<KeyValuePair<string, RibbonPanel>>();
+    readonly List<string> tabs = new List<string>();
 
     // Host plumbing.
     public UIControlledApplication(ControlledApplication controlledApplication) { ControlledApplication = controlledApplication; }
 
     public ControlledApplication ControlledApplication { get; }
 
-    public List<RibbonPanel> GetRibbonPanels(string tabName) => panels.Where(p => p.Key == tabName).Select(p => p.Value).ToList();
+    public void CreateRibbonTab(string tabName)
+    {
+        if (tabs.Contains(tabName))
+            throw new Exceptions.ArgumentException("A tab named " + tabName + " exists already.");
+        tabs.Add(tabName);
+    }
+
+    public List<RibbonPanel> GetRibbonPanels(string tabName)
+    {
+        RequireTab(tabName);
+        return panels.Where(p => p.Key == tabName).Select(p => p.Value).ToList();
+    }
 
     public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
     {
+        RequireTab(tabName);
         var panel = new RibbonPanel(panelName);
         panels.Add(new KeyValuePair<string, RibbonPanel>(tabName, panel));
         return panel;
+    }
+
+    void RequireTab(string tabName)
+    {
+        if (!tabs.Contains(tabName))
+            throw new Exceptions.ArgumentException("There is no tab named " + tabName + ".");
     }
 }
 

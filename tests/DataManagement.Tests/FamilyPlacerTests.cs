@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Xunit;
 
@@ -92,6 +93,26 @@ namespace DataManagement.Tests
         }
 
         [Fact]
+        public void TextThatIsNoNumberLeavesTheValueAndIsReported()
+        {
+            RunPlacer();
+            WriteJournal("g-1;Window;W-90;a;wide;Oak");
+            string output = RunPlacer();
+
+            Assert.Equal(900, Type("W-90").LookupParameter("GH_Width").AsDouble());
+            Assert.Contains("GH_Width", output);
+        }
+
+        [Fact]
+        public void RowWithMoreFieldsThanTheHeaderIsRead()
+        {
+            WriteJournal("g-1;Window;W-1;a;100;Oak;");
+            RunPlacer();
+
+            Assert.Equal(100, Type("W-1").LookupParameter("GH_Width").AsDouble());
+        }
+
+        [Fact]
         public void JournalGivenAsFileUrl()
         {
             string journal = WriteJournal("g-5;Window;W-5;url;500;Oak");
@@ -122,6 +143,11 @@ namespace DataManagement.Tests
             Doc = first;
             Assert.Equal(1, Instances(Type("W-90")));
 
+            // A second loader finds the port taken; its failed start must not escape.
+            ControlledApplication controlled = new ControlledApplication(Host.UIApplication.Application);
+            new RevitDBApp.RevitApplicationDBLoader().OnStartup(controlled);
+            controlled.RaiseApplicationInitialized();
+
             Assert.Contains("exit socket loop", Request("quit"));
             Thread.Sleep(500);
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 13000));
@@ -134,8 +160,9 @@ namespace DataManagement.Tests
                 NetworkStream stream = client.GetStream();
                 byte[] bytes = Encoding.ASCII.GetBytes(text);
                 stream.Write(bytes, 0, bytes.Length);
-                byte[] reply = new byte[4096];
-                return Encoding.ASCII.GetString(reply, 0, stream.Read(reply, 0, reply.Length));
+                // The listener closes the connection after its reply.
+                stream.ReadTimeout = 10000;
+                return new StreamReader(stream, Encoding.ASCII).ReadToEnd();
             }
         }
 

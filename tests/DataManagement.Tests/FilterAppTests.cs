@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DataManagement.Tests
@@ -122,6 +123,30 @@ namespace DataManagement.Tests
             Assert.Equal(-12, convert.Invoke(pusher, new object[] { "[\"a;b\",\"1;2\"],[x]" }));
             Assert.Equal("2", ApplicationSharedInfo.pusherJsonDatatable.Rows[0]["b"]);
             Assert.Null(ApplicationSharedInfo.pusherJsonDatatable_propertyData);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task SubscribingWithNoServerShowsTheError()
+        {
+            await PusherControll.VTpusher.DisconnectAsync();
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Environment.SetEnvironmentVariable("PUSHER_HOST", "127.0.0.1:" + closedPort);
+            try
+            {
+                new PusherControll().VTSubscribe("filterapp-offline");
+
+                // The failed connect is shown in the error box, not thrown out of the async void.
+                Form box = null;
+                WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not Util.ConfigurationMessageForm)) != null);
+                box.Invoke(new Action(box.Close));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PUSHER_HOST", m_pusher.Address);
+            }
         }
 
         [Fact]
