@@ -19,15 +19,22 @@ namespace DataManagement.Tests
 
         public PusherServerFixture()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             string dll = Directory.GetFiles(Path.Combine(HostFixture.RepoRoot, "stubs", "PusherServer", "bin"), "PusherServer.dll", SearchOption.AllDirectories).First();
             m_server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
             m_server.StandardOutput.ReadLine();
             Address = "127.0.0.1:" + port;
             Environment.SetEnvironmentVariable("PUSHER_HOST", Address);
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public string[] Channels()
@@ -129,11 +136,7 @@ namespace DataManagement.Tests
         public async System.Threading.Tasks.Task SubscribingWithNoServerShowsTheError()
         {
             await PusherControll.VTpusher.DisconnectAsync();
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Environment.SetEnvironmentVariable("PUSHER_HOST", "127.0.0.1:" + closedPort);
+            Environment.SetEnvironmentVariable("PUSHER_HOST", "127.0.0.1:" + PusherServerFixture.FreePort());
             try
             {
                 new PusherControll().VTSubscribe("filterapp-offline");
