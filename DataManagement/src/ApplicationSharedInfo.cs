@@ -27,7 +27,7 @@ namespace DataManagement
 
         public static DataTable pusherJsonDatatable_propertyData;
         public static string pusherJsonDatatable_propertyData_familyName;
-        public static string puserhMessageDatatype = "";
+        public static string pusherMessageDatatype = "";
         public static string message = string.Empty;
     }
 }

@@ -62,10 +62,10 @@ namespace DataManagement
             // "&generationid" part below expects the result to already hold a query string.
             string url = ConfigueData.FilterAppURL + pusher.VTSubscribeToNewChannel();
 
-            string ifcExicition = CommandFilterAppUtil.GetSelectSingElementGUID(commandData);
-            if(!String.IsNullOrEmpty(ifcExicition))
+            string generationId = CommandFilterAppUtil.GetSelectSingElementGUID(commandData);
+            if(!String.IsNullOrEmpty(generationId))
             {
-                url += "&generationid=" + Uri.EscapeDataString(ifcExicition);
+                url += "&generationid=" + Uri.EscapeDataString(generationId);
             }
             
             using (Process process = new Process())

@@ -58,10 +58,10 @@ namespace DataManagement
 
             string url = ConfigueData.FilterAppURL_VGP + pusher.VTSubscribeToNewChannel();
 
-            string ifcExicition = CommandFilterAppUtil.GetSelectSingElementGUID(commandData);
-            if(!String.IsNullOrEmpty(ifcExicition))
+            string generationId = CommandFilterAppUtil.GetSelectSingElementGUID(commandData);
+            if(!String.IsNullOrEmpty(generationId))
             {
-                url += "&generationid=" + Uri.EscapeDataString(ifcExicition);
+                url += "&generationid=" + Uri.EscapeDataString(generationId);
             }
             
             using (Process process = new Process())
@@ -102,8 +102,8 @@ namespace DataManagement
         /// </summary>
         public static string GetSelectSingElementGUID(ExternalCommandData commandData)
         {
-            string ifcExistion = string.Empty;
-            string projectIdName = "GenerationID";
+            string generationId = string.Empty;
+            string parameterName = "GenerationID";
             if (commandData.Application.ActiveUIDocument != null && commandData.Application.ActiveUIDocument.Selection != null)
             {
                var  selectedElementIdList = commandData.Application.ActiveUIDocument.Selection.GetElementIds().ToList();
@@ -111,7 +111,7 @@ namespace DataManagement
                 // opens without generationid.
                 if (selectedElementIdList.Count == 1)
                 {
-                    var parameter = (commandData.Application.ActiveUIDocument.Document.GetElement(selectedElementIdList[0]))?.LookupParameter(projectIdName);
+                    var parameter = (commandData.Application.ActiveUIDocument.Document.GetElement(selectedElementIdList[0]))?.LookupParameter(parameterName);
                     if (parameter == null)
                     {
                         var element = commandData.Application.ActiveUIDocument.Document.GetElement(selectedElementIdList[0]);
@@ -123,18 +123,18 @@ namespace DataManagement
                                 var familySymbol = familyInstance.Symbol;
                                 if (familySymbol != null)
                                 {
-                                    parameter = familySymbol.LookupParameter(projectIdName);
+                                    parameter = familySymbol.LookupParameter(parameterName);
                                 }
                             }
                         }
 
                         
                     }
-                    ifcExistion = parameter?.AsString() ?? string.Empty;
+                    generationId = parameter?.AsString() ?? string.Empty;
                 }
                 
             }
-            return ifcExistion;
+            return generationId;
         }
     }
 }

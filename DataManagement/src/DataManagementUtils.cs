@@ -38,15 +38,15 @@ namespace DataManagement
                 return String.Empty;
             }
             string name_ret = null;
-            int i1 = csvFile.IndexOf("---");
-            if(i1 != -1)
+            int markerIndex = csvFile.IndexOf("---");
+            if(markerIndex != -1)
             {
-                string s1 = csvFile.Substring(i1 + 3);
+                string idText = csvFile.Substring(markerIndex + 3);
                 // A name with "---" but no later underscore makes Substring throw, and non-numeric
                 // text before it makes Convert.ToInt32 throw.
-                int i2 = s1.IndexOf('_');
-                s1 = s1.Substring(0, i2);
-                int id = Convert.ToInt32(s1);
+                int underscoreIndex = idText.IndexOf('_');
+                idText = idText.Substring(0, underscoreIndex);
+                int id = Convert.ToInt32(idText);
                 foreach(var t in creationTask_set)
                 {
                     if(t.id == id)
@@ -79,73 +79,73 @@ namespace DataManagement
             }
             try
             {
-                var pi = Settings.Instance.ProjectInfos[ConfigueData.ProjectIndex];
-                var pt = new Token.ProjectToken()
+                var projectInfo = Settings.Instance.ProjectInfos[ConfigueData.ProjectIndex];
+                var projectToken = new Token.ProjectToken()
                 {
                     Token = Settings.Instance.ApiKey,
-                    ProjectId = pi.id,
+                    ProjectId = projectInfo.id,
                 };
-                GlassHouseClientServiceClient cl = new GlassHouseClientServiceClient(
+                GlassHouseClientServiceClient client = new GlassHouseClientServiceClient(
                     new ServiceParam(Settings.Instance.Server, Settings.Instance.ApiVersion),
                     true);
 
-                property_sets = cl.GetPropertySetsObject(pt);
+                property_sets = client.GetPropertySetsObject(projectToken);
 
-                var propertiesInfos = cl.GetPropertySets(pt);
+                var propertiesInfos = client.GetPropertySets(projectToken);
                 // The properties file name comes from ProjectName, so two projects with the same
                 // name overwrite each other's file.
                 ConfigueData.PropertiesFilePath = Path.Combine(baseDir, $"{ConfigueData.ProjectName}_properties.dat");
                 File.WriteAllText(ConfigueData.PropertiesFilePath, propertiesInfos, Encoding.UTF8);
 
-                int ret1 = cl.getCreationTasks(pt);
+                int taskCount = client.getCreationTasks(projectToken);
                 // A failed task fetch is only logged; processing goes on with whatever
                 // creationTasks the client holds.
-                if(ret1 <= 0)
+                if(taskCount <= 0)
                 {
                     MessageManager.appendLogMessage("NA", "NA", MessageManager.s_failedStr, "NA",
                         "getCreationTasks: failed.");
                 }
-                creationTask_set = cl.creationTasks;
-                string s1 = "task_journal";
+                creationTask_set = client.creationTasks;
+                string journalPrefix = "task_journal";
 
                 // The three lists are rebuilt on each call, so they only describe the tasks named
                 // in the current request.
                 S_JournalFileList.Clear();
                 S_VersionNameList.Clear();
                 S_SPFileList.Clear();
-                foreach(var r1 in cl.creationTasks)
+                foreach(var task in client.creationTasks)
                 {
-                    string outPath1;
+                    string outPath;
                     // Only tasks whose name is a key in the dictionary are downloaded; the mapped
                     // value itself is not used here.
-                    if(!tasks.TryGetValue(r1.name, out outPath1))
+                    if(!tasks.TryGetValue(task.name, out outPath))
                     {
                         continue;
                     }
                     else
                     {
-                        foreach(var r2 in r1.versions)
+                        foreach(var version in task.versions)
                         {
-                            string versionStr1 = string.Empty;
-                            foreach(var p1 in r2)
+                            string versionName = string.Empty;
+                            foreach(var versionPart in version)
                             {
-                                if(!string.IsNullOrEmpty(p1.lang))
+                                if(!string.IsNullOrEmpty(versionPart.lang))
                                 {
-                                    versionStr1 += p1.name + "_" + p1.lang + "-";
+                                    versionName += versionPart.name + "_" + versionPart.lang + "-";
                                 }
                                 else
                                 {
-                                    versionStr1 += p1.name + "-";
+                                    versionName += versionPart.name + "-";
                                 }
                             }
                             // Drops the trailing "-"; a version with no entries leaves an empty
                             // string, and Substring then throws.
-                            versionStr1 = versionStr1.Substring(0, versionStr1.Length - 1);
-                            S_VersionNameList.Add(versionStr1);
+                            versionName = versionName.Substring(0, versionName.Length - 1);
+                            S_VersionNameList.Add(versionName);
                         }
 
-                        S_JournalFileList.AddRange(cl.downloadCsvByCreationTask(r1, baseDir, s1, pt));
-                        S_SPFileList.AddRange(cl.downloadSharedParametersFileByCreationTask(r1, baseDir, pt));
+                        S_JournalFileList.AddRange(client.downloadCsvByCreationTask(task, baseDir, journalPrefix, projectToken));
+                        S_SPFileList.AddRange(client.downloadSharedParametersFileByCreationTask(task, baseDir, projectToken));
                         
                     }
                    
@@ -158,7 +158,7 @@ namespace DataManagement
                 }
                 else
                 {
-                    var entryInfo = cl.GetEntryInfos(pt);
+                    var entryInfo = client.GetEntryInfos(projectToken);
                     ConfigueData.JournalFileNameFilePath = Path.Combine(baseDir, $"{ConfigueData.ProjectName}_journal.csv");
                     File.WriteAllText(ConfigueData.JournalFileNameFilePath, entryInfo, Encoding.UTF8);
                 }

@@ -46,11 +46,11 @@ namespace DataManagement
                             {
                                 newIds = uiDoc.Selection.GetElementIds();
                             }
-                            Autodesk.Revit.UI.Result aresult = DataManagement_PlacerCmd.Execute_UISelection(uiApp, newIds, ref resultMessage, elements);
+                            Autodesk.Revit.UI.Result result = DataManagement_PlacerCmd.Execute_UISelection(uiApp, newIds, ref resultMessage, elements);
 
                             MessageManager.Flush();
 
-                            if (aresult != Autodesk.Revit.UI.Result.Succeeded)
+                            if (result != Autodesk.Revit.UI.Result.Succeeded)
                             {
                                 resultMessage += "\nFamilyPlacer did not run successful.";
                                 MessageBox.Show(resultMessage);
@@ -68,7 +68,7 @@ namespace DataManagement
                         ApplicationSharedInfo.actiontype = ActionType.Unknown;
                         ApplicationSharedInfo.pusherJsonDatatable = null;
                         ApplicationSharedInfo.pusherJsonDatatable_propertyData = null;
-                        ApplicationSharedInfo.puserhMessageDatatype = "";
+                        ApplicationSharedInfo.pusherMessageDatatype = "";
                         PusherControll.DisconnectPusher(true);
                     }
                 }
@@ -89,11 +89,11 @@ namespace DataManagement
                             // The single-family request always passes an empty selection, whatever
                             // is selected in the UI.
                             ICollection<ElementId> newIds = new List<ElementId>();
-                            Autodesk.Revit.UI.Result aresult = DataManagement_PlacerCmd.Execute_UISelection(uiApp, newIds, ref resultMessage, elements);
+                            Autodesk.Revit.UI.Result result = DataManagement_PlacerCmd.Execute_UISelection(uiApp, newIds, ref resultMessage, elements);
 
                             MessageManager.Flush();
 
-                            if (aresult != Autodesk.Revit.UI.Result.Succeeded)
+                            if (result != Autodesk.Revit.UI.Result.Succeeded)
                             {
                                 resultMessage += "\nFamilyPlacer did not run successful.";
                                 MessageBox.Show(resultMessage);

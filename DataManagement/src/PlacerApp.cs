@@ -26,7 +26,7 @@ namespace DataManagement
 
     public class PlacerApp : IExternalApplication
     {
-        public static string s_assmeblyDirectory = string.Empty;
+        public static string s_assemblyPath = string.Empty;
 
         public Result OnShutdown(UIControlledApplication application)
         {
@@ -37,7 +37,7 @@ namespace DataManagement
         {
             string thisAssemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
             string assemblyPath = Assembly.GetExecutingAssembly().Location;
-            s_assmeblyDirectory = typeof(PlacerApp).Assembly.Location;
+            s_assemblyPath = typeof(PlacerApp).Assembly.Location;
 
             // On a fresh install the tab does not exist yet; the host throws when it exists
             // already.
@@ -93,26 +93,26 @@ namespace DataManagement
 
             // Takes the folder part of the assembly location, up to the last backslash, for
             // example C:\Addins\x.dll gives C:\Addins.
-            string messFraminClient = s_assmeblyDirectory.Substring(0, s_assmeblyDirectory.LastIndexOf('\\'));
+            string assemblyFolder = s_assemblyPath.Substring(0, s_assemblyPath.LastIndexOf('\\'));
             buttonData.ToolTip = "Family Placer";
 
                                var antDsgoRequestButton = myPanel.AddItem(buttonData) as PushButton;
-            var btnDsgoRequestButton = new PushButtonData("Filterapp", "     Filter App     ", thisAssemblyPath, typeof(CommandFilterApp).FullName);
-            var dsgoRequestButton = myPanel.AddItem(btnDsgoRequestButton) as PushButton;
+            var filterAppButtonData = new PushButtonData("Filterapp", "     Filter App     ", thisAssemblyPath, typeof(CommandFilterApp).FullName);
+            var filterAppButton = myPanel.AddItem(filterAppButtonData) as PushButton;
            
             // The filter button icon is read from that folder at startup, so the .ico file must
             // ship beside the assembly.
-            Uri uriImage = new Uri(messFraminClient + Path.DirectorySeparatorChar + "gh_journal_icon.ico");
-            Uri uriLargeImage = new Uri(messFraminClient + Path.DirectorySeparatorChar + "gh_journal_icon.ico");
-            BitmapImage receipt_image = new BitmapImage(uriImage);
-            BitmapImage receipt_Largeimage = new BitmapImage(uriLargeImage);
-            dsgoRequestButton.Image = receipt_image;
-            dsgoRequestButton.LargeImage = receipt_Largeimage;
-            dsgoRequestButton.ToolTip = "Opens Filter App";
+            Uri uriImage = new Uri(assemblyFolder + Path.DirectorySeparatorChar + "gh_journal_icon.ico");
+            Uri uriLargeImage = new Uri(assemblyFolder + Path.DirectorySeparatorChar + "gh_journal_icon.ico");
+            BitmapImage image = new BitmapImage(uriImage);
+            BitmapImage largeImage = new BitmapImage(uriLargeImage);
+            filterAppButton.Image = image;
+            filterAppButton.LargeImage = largeImage;
+            filterAppButton.ToolTip = "Opens Filter App";
 
             // The availability class uses the same type as the command, so that type decides when
             // the button is enabled.
-            dsgoRequestButton.AvailabilityClassName = typeof(CommandFilterApp).FullName;
+            filterAppButton.AvailabilityClassName = typeof(CommandFilterApp).FullName;
 
 
             return Result.Succeeded;

@@ -43,12 +43,12 @@ namespace DataManagement
         public void VTChannelListener(PusherEvent eventData)
         {
             List<String> stringlist = VTMessage(eventData);
-            int statu;
+            int status;
             for (int i=0;i<stringlist.Count;i++)
             {
-               statu= ConvertStringToDataTable(stringlist[i]);
+               status= ConvertStringToDataTable(stringlist[i]);
 
-                if (statu != 0)
+                if (status != 0)
                 {
                     MessageBox.Show("failed to parse the string to valid csv records:\n" + stringlist[i]);
                 }
@@ -163,10 +163,10 @@ namespace DataManagement
                 {
                     if (jsonDocument.RootElement.TryGetProperty("datatype", out JsonElement jsonElement))
                     {
-                        ApplicationSharedInfo.puserhMessageDatatype = jsonElement.GetString() ?? string.Empty;
+                        ApplicationSharedInfo.pusherMessageDatatype = jsonElement.GetString() ?? string.Empty;
 
                         MessageManager.appendLogMessage("NA", "NA", "NA", "NA",
-                        "msg from pusher:" + ApplicationSharedInfo.puserhMessageDatatype);
+                        "msg from pusher:" + ApplicationSharedInfo.pusherMessageDatatype);
                     }
                 }
 

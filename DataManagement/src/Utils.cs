@@ -205,14 +205,14 @@ namespace DataManagement
                         {
                             if(existingbinding == null)
                             {
-                                CategorySet myCategories2 = app.Create.NewCategorySet(); ;
-                                var val2 = revitDoc.Settings.Categories.get_Item(category);
-                                if (val2 == null)
+                                CategorySet newCategories = app.Create.NewCategorySet(); ;
+                                var docCategory = revitDoc.Settings.Categories.get_Item(category);
+                                if (docCategory == null)
                                 {
                                     continue;
                                 }
-                                myCategories2.Insert(val2);
-                                existingbinding = app.Create.NewTypeBinding(myCategories2);
+                                newCategories.Insert(docCategory);
+                                existingbinding = app.Create.NewTypeBinding(newCategories);
                             }
                            
                             if (existingbinding == null  || existingdef == null || revitDoc.Settings.Categories.get_Item(category) == null)
@@ -239,8 +239,8 @@ namespace DataManagement
                                     }
                                     if (groupname != null)
                                     {
-                                        BuiltInParameterGroupLookup specExtGrp = new BuiltInParameterGroupLookup();
-                                        paramgroup = specExtGrp[groupname];
+                                        BuiltInParameterGroupLookup groupLookup = new BuiltInParameterGroupLookup();
+                                        paramgroup = groupLookup[groupname];
                                     }
                                 }
 
@@ -294,8 +294,8 @@ namespace DataManagement
             }
             catch (Exception ex)
             {
-                string msg1 = "Failed to create shared parameters due to exception: " + ex.ToString();
-                MessageManager.appendLogMessage("NA", parameter.ParamName, "NA", "NA", msg1);
+                string errorMsg = "Failed to create shared parameters due to exception: " + ex.ToString();
+                MessageManager.appendLogMessage("NA", parameter.ParamName, "NA", "NA", errorMsg);
                 return false;
             }
         }

@@ -87,10 +87,10 @@ namespace DataManagement
             Version currentVersion = Assembly.GetAssembly(typeof(VersionCheckHandler)).GetName().Version;
 
 
-            Version releashedVersion;
-            if (!Version.TryParse(versionString, out releashedVersion))
+            Version releasedVersion;
+            if (!Version.TryParse(versionString, out releasedVersion))
                 return 0;
-            int iResult = releashedVersion.CompareTo(currentVersion);
+            int iResult = releasedVersion.CompareTo(currentVersion);
             if (iResult > 0)//newer version is available
             {               
                 string msg = "The latest version is " + versionString + System.Environment.NewLine + "The current version is " + currentVersion.ToString() + "." + System.Environment.NewLine + System.Environment.NewLine + "Please choose the option.";
@@ -103,8 +103,8 @@ namespace DataManagement
                 {
                     if (!String.IsNullOrEmpty(downloadLink))
                     {
-                        string strMSI = "SYTEMEXCommercialSkylightsForRevit20212023_Setup_" + versionString + ".exe";
-                        string downloadPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.InternetCache), strMSI);
+                        string installerFileName = "SYTEMEXCommercialSkylightsForRevit20212023_Setup_" + versionString + ".exe";
+                        string downloadPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.InternetCache), installerFileName);
                         using (System.Net.WebClient webClient = new System.Net.WebClient())
                         {
                             try

@@ -200,16 +200,16 @@ namespace DataManagement.FamilyUpdater
                                 if (bip == BuiltInParameterGroup.INVALID)
                                 {
                                     var externalDefinition = definition as ExternalDefinition;
-                                    var groupName1 = "General";
+                                    var ownerGroupName = "General";
                                     if (externalDefinition != null && externalDefinition.OwnerGroup != null && !string.IsNullOrEmpty(externalDefinition.OwnerGroup.Name))
                                     {
-                                        groupName1 = externalDefinition.OwnerGroup.Name;
+                                        ownerGroupName = externalDefinition.OwnerGroup.Name;
                                     }
 
-                                    if (groupName1 != null)
+                                    if (ownerGroupName != null)
                                     {
                                         BuiltInParameterGroupLookup lookup = new BuiltInParameterGroupLookup();
-                                        bip = lookup[groupName1];
+                                        bip = lookup[ownerGroupName];
                                     }
                                 }
 
@@ -286,8 +286,8 @@ namespace DataManagement.FamilyUpdater
             // or "Door.0003.Rfa". There is no start anchor, so a full path only needs its file
             // name to match.
             var pattern = @"(?<name>[\w,\s-]+)\.(?<number>[0-9]{4})\.(?<ext>rvt|rfa|RFA|RVT)$";
-            var regex2 = new Regex(pattern);
-            return regex2.Match(filename).Success;
+            var regex = new Regex(pattern);
+            return regex.Match(filename).Success;
         }
 
         public static bool DeleteBackupFiles(string folderTobeCleaned, bool prompt = false, bool subFoldInclude = true)
