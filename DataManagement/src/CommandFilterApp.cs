@@ -45,8 +45,7 @@ namespace DataManagement
             {
                 MessageManager.SetLogPage(Path.Combine(DataManagementUtils.baseDir, "log" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm") + ".txt"));
             }
-            bool flag = ConfigueData.LoadDataFromXml(Path.Combine(DataManagementUtils.baseDir, "SytemexResidentialConfig.xml"));
-            if (!flag)
+            if (!ConfigueData.LoadDataFromXml(Path.Combine(DataManagementUtils.baseDir, ConfigueData.ConfigXMLFileName)))
             {
                 
                 MessageManager.appendLogMessage("NA", "NA", MessageManager.s_failedStr, "NA",

@@ -90,7 +90,7 @@ namespace DataManagement
                 {
                     // Only "true" in any letter case turns the flag on; any other text, including
                     // "1" or "yes", turns it off.
-                    RfaSubfolderIncluded = String.Compare(rfaSubfolderIncluded.InnerText.Trim(), "true", true) == 0 ? true : false;
+                    RfaSubfolderIncluded = String.Compare(rfaSubfolderIncluded.InnerText.Trim(), "true", true) == 0;
                 }
                 if (filterApp != null)
                 {
@@ -102,7 +102,7 @@ namespace DataManagement
                 }
                 if (clearFamilyContent != null)
                 {
-                    ClearFamilyContent = String.Compare(clearFamilyContent.InnerText.Trim(), "true", true) == 0 ? true : false;
+                    ClearFamilyContent = String.Compare(clearFamilyContent.InnerText.Trim(), "true", true) == 0;
                 }
                 if (propertyValuesFile != null)
                 {

@@ -24,8 +24,7 @@ namespace DataManagement
             // elements.
             System.Collections.Generic.ICollection<ElementId> selElementSet =new System.Collections.Generic.List<ElementId>();
             // Passes the model file path from the host configuration.
-            Result resultTemp = DataManagement_PlacerCmd.Execute_ExternalAppCommand(uiApp, selElementSet, ref message, elements, configData.ModelFilePath);
-            return resultTemp;
+            return DataManagement_PlacerCmd.Execute_ExternalAppCommand(uiApp, selElementSet, ref message, elements, configData.ModelFilePath);
         }
 
     }

@@ -36,7 +36,6 @@ namespace DataManagement
         public Result OnStartup(UIControlledApplication application)
         {
             string thisAssemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            string assemblyPath = Assembly.GetExecutingAssembly().Location;
             s_assemblyPath = typeof(PlacerApp).Assembly.Location;
 
             // On a fresh install the tab does not exist yet; the host throws when it exists
@@ -96,7 +95,7 @@ namespace DataManagement
             string assemblyFolder = s_assemblyPath.Substring(0, s_assemblyPath.LastIndexOf('\\'));
             buttonData.ToolTip = "Family Placer";
 
-                               var antDsgoRequestButton = myPanel.AddItem(buttonData) as PushButton;
+            myPanel.AddItem(buttonData);
             var filterAppButtonData = new PushButtonData("Filterapp", "     Filter App     ", thisAssemblyPath, typeof(CommandFilterApp).FullName);
             var filterAppButton = myPanel.AddItem(filterAppButtonData) as PushButton;
            

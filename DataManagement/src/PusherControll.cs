@@ -117,16 +117,16 @@ namespace DataManagement
             List<String> stringlist = new List<string>();
             foreach (String key in jsonBody.Keys)
             {
-                if (key.ToString() == "msg")
+                if (key == "msg")
                 {
                     foreach (object element in jsonBody.Values)
                     {
                         JsonArray jsarray = element as JsonArray;
                         if (jsarray != null) // For JsonArray in message
                         {
-                            for (var i = 0; i < ((List<object>)jsarray).Count; i++)
+                            for (var i = 0; i < jsarray.Count; i++)
                             {
-                                stringlist.Add(((List<object>)jsarray)[i].ToString());
+                                stringlist.Add(jsarray[i].ToString());
                             }
                         }
                         else
@@ -136,7 +136,7 @@ namespace DataManagement
                             {
                                 for (var i = 0; i < jsonObj.Count; i++)
                                 {
-                                    stringlist.Add(((object)jsonObj[i]).ToString());
+                                    stringlist.Add(jsonObj[i].ToString());
                                 }
                             }
                             else

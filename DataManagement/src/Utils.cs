@@ -74,8 +74,8 @@ namespace DataManagement
                             csvData.Rows.Add(row);
                             try
                             {
-                                if (columns.Contains("SkeletonFileName"))
-                                    ApplicationSharedInfo.pusherJsonDatatable_propertyData_familyName = row["SkeletonFileName"].ToString();
+                                if (columns.Contains(DataManagementUtils.SkeletonFileName))
+                                    ApplicationSharedInfo.pusherJsonDatatable_propertyData_familyName = row[DataManagementUtils.SkeletonFileName].ToString();
                             }
                             catch
                             {
@@ -205,7 +205,7 @@ namespace DataManagement
                         {
                             if(existingbinding == null)
                             {
-                                CategorySet newCategories = app.Create.NewCategorySet(); ;
+                                CategorySet newCategories = app.Create.NewCategorySet();
                                 var docCategory = revitDoc.Settings.Categories.get_Item(category);
                                 if (docCategory == null)
                                 {
@@ -224,7 +224,7 @@ namespace DataManagement
                             {
                                 tran.Start();
                             }
-                            var val = existingbinding.Categories.Insert(revitDoc.Settings.Categories.get_Item(category));
+                            existingbinding.Categories.Insert(revitDoc.Settings.Categories.get_Item(category));
                             try
                             {
                                 BuiltInParameterGroup paramgroup = existingdef.ParameterGroup;

@@ -62,7 +62,7 @@ namespace DataManagement
                     xmlDoc.Load(versionFilePath);
                     XmlNode node = xmlDoc.SelectSingleNode("/Builds/LatestBuildNumber");
                     if(node != null)
-                        versionString = node.InnerText.ToString();
+                        versionString = node.InnerText;
 
                     versionString = versionString.Replace("\n", "").Replace("\r", "").Replace(" ", "");
 

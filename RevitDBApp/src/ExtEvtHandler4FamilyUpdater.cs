@@ -18,7 +18,7 @@ namespace RevitDBApp
                 string request;
                 // The request text is discarded; each queued request only triggers one full
                 // updater run.
-                bool dequeok = RevitApplicationDBLoader.requestQueue.TryDequeue(out request);
+                RevitApplicationDBLoader.requestQueue.TryDequeue(out request);
 
                 string result = RevitApplicationDBLoader.RunUpdater();
 

@@ -115,7 +115,7 @@ namespace RevitDBApp
 
                         // A single Read; a message split across packets is read as only its first
                         // part.
-                        int bytes_read = networkStream.Read(bytes_from_client, 0, (int)tcp_client.ReceiveBufferSize);
+                        int bytes_read = networkStream.Read(bytes_from_client, 0, tcp_client.ReceiveBufferSize);
 
                         // A client that closes without sending has no request.
                         if (bytes_read == 0)
@@ -146,7 +146,7 @@ namespace RevitDBApp
 
                             // The wait is unbounded: if the handler never runs, this connection
                             // blocks forever.
-                            bool deqok = responseQueue.TryDequeue(out response);
+                            responseQueue.TryDequeue(out response);
 
                             //using the response (result message) send info to client
                             Reply2Client(msg_from_client, response);

@@ -189,8 +189,7 @@ namespace DataManagement.FamilyUpdater
                             }
 
 
-                            bool bCategories =
-                                       binding.Categories.Insert(revitDoc.Settings.Categories.get_Item(category));
+                            binding.Categories.Insert(revitDoc.Settings.Categories.get_Item(category));
                             try
                             {
                                 var bip = definition.ParameterGroup;
