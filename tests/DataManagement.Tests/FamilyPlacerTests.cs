@@ -143,10 +143,24 @@ namespace DataManagement.Tests
             Doc = first;
             Assert.Equal(1, Instances(Type("W-90")));
 
-            // A second loader finds the port taken; its failed start must not escape.
-            ControlledApplication controlled = new ControlledApplication(Host.UIApplication.Application);
-            new RevitDBApp.RevitApplicationDBLoader().OnStartup(controlled);
-            controlled.RaiseApplicationInitialized();
+            // A second loader finds the port taken; its failed start is logged and must not escape.
+            // Its listener starts on a pool thread: wait for the log before quitting, or it may
+            // take the port that the quit frees.
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                ControlledApplication controlled = new ControlledApplication(Host.UIApplication.Application);
+                new RevitDBApp.RevitApplicationDBLoader().OnStartup(controlled);
+                controlled.RaiseApplicationInitialized();
+                for (int i = 0; i < 100 && !log.ToString().Contains("SocketException"); i++) Thread.Sleep(100);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("SocketException", log.ToString());
 
             Assert.Contains("exit socket loop", Request("quit"));
             Thread.Sleep(500);
