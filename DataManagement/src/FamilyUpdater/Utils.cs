@@ -19,7 +19,7 @@ namespace DataManagement.FamilyUpdater
         public static System.Data.DataTable GetDataTabletFromCSVFile(string filePath, bool noFilter = true)
         {
             DataTable csvData = new DataTable();
-            ////1. Check if it is a hyperlink
+            // Check if it is a hyperlink
 
             if (!File.Exists(filePath) && Uri.IsWellFormedUriString(filePath, UriKind.Absolute))
             {
